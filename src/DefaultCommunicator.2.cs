@@ -10,13 +10,12 @@ using Garretor.Comms.Communicators.Commands;
 using Garretor.Comms.Contracts;
 using Garretor.Comms.Heartbeats;
 using Garretor.Comms.Serializations;
-using Garretor.Timer;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Garretor.Comms.Communicators;
 
-public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInteractionCommunicator<TAddress, TEle, TConfig>, ICommunicator<TAddress, TEle, TConfig>, ICommunicator<TAddress>, IHostedService, IDisposable, IInternalCommunicator<TAddress> where TConfig : IConfigs<TAddress>
+public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInteractionCommunicator<TAddress, TEle, TConfig>, ICommunicator<TAddress, TEle, TConfig>, ICommunicator<TAddress>, IHostedService, IDisposable, IInternalCommunicator<TAddress>
 {
     #region 方法
 
@@ -35,7 +34,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
         var result = new ExecuteResult(ExecuteCode.Error);
         try
         {
-            var ack = await SetEventBitOnAndWaiting(eventBit, eventAck);
+            var ack = await ReportHandshakeWithEventBitResultAsync(eventBit, eventAck, [], null, [], null);
             // An empty address list in ScanEventAcksLog means trace every eventAck; otherwise only
             // the listed ones are traced.
             if (Config.ScanEventAcksLog.Enable&& (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
@@ -176,7 +175,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
             throw new ArgumentException("地址输入个数与入参个数不一致");
         }
 
-        var proResult = await SendDataNoEventBitOffAsync(eventBit, eventAck, addressesInput, inputs.ToArray(), timingSetting);
+        var proResult = await ReportHandshakeWithEventBitResultAsync(eventBit, eventAck, addressesInput, null, inputs.ToArray(), timingSetting);
        
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
         {
@@ -246,7 +245,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
         object[] inputValues = inputs.Cast<object>().ToArray();
 
         var r =
-           await SendDataNoEventBitOffAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput,  inputValues,
+           await ReportHandshakeWithEventBitResultAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputValues,
                 timingSetting);
        
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value)))

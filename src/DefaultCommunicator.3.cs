@@ -7,14 +7,12 @@ using System.Threading.Tasks;
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators.Addresses;
 using Garretor.Comms.Contracts;
-using Garretor.Comms.Communicators.Foundations;
 using System.Text.Json;
 
 namespace Garretor.Comms.Communicators;
 
 public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInteractionCommunicator<TAddress, TEle, TConfig>, ICommunicator<TAddress, TEle, TConfig>,
     IInternalCommunicator<TAddress>, IHostedService, IDisposable
-			where TConfig : DefaultCommunicatorConfig
 {
 
 	#region 报告上位机并尝试获取响应任务实现 多输入多输出
@@ -210,7 +208,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 			throw new ArgumentNullException(nameof(addressPacket));
 		}
 
-		return await ReportHandshakeWithResultAsync(addressPacket.EventBit, addressPacket.EventAck,
+		return await ReportHandshakeWithResultAsync<TInput, TResult>(addressPacket.EventBit, addressPacket.EventAck,
 			addressPacket.DataInput, addressPacket.DataReturn, input, timingSetting);
 	}
 
@@ -278,59 +276,6 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 	#endregion
 
 	/// <summary>
-	/// Runs one handshake without a typed result. Calls that share an event bit are queued one
-	/// after another.
-	/// </summary>
-	async Task<ExecuteResult> ReportHandshakeAsync(ActionAddressPacketMultiple<TAddress> addressPacket, IEnumerable<object> inputs,
-		TimingSetting? timingSetting)
-	{
-		// When remote status is not ignored, an offline remote ends the call early with a failed
-		// result. Nothing is queued or written.
-		if (!Config.IgnoreRemoteStatus.EnableHandshakeReport)
-		{
-			if (!CheckRemoteOnline(out var packResult))
-			{
-				// Offline failures also go through OnExecuteFinished, so they are reported the
-				// same way as completed handshakes.
-				return OnExecuteFinished(new ExecuteResult(packResult), addressPacket.EventBit);
-			}
-		}
-
-		try
-		{
-			// The queue is chosen by event bit, so only calls on the same event bit wait for each
-			// other.
-			var limitedConcurrencyTaskCollection = GetLimitedConcurrencyTaskCollectionByAddress(addressPacket.EventBit);
-			//获取超时设置 注意NoInteractionCommunicator构造函数中有对Config.TimingSetting是否为空的检查
-			timingSetting = timingSetting ?? Config.TimingSetting;
-			// AddTask yields the queued task itself. The time-out covers waiting in the queue,
-			// measured with TimeSpanCD from the timing setting now in effect.
-			var task = await limitedConcurrencyTaskCollection.AddTask(async () => await
-			CoreReportHandshakeAsync(new HandshakeTaskParameter(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInputs, default, inputs.ToArray(), default),
-			timingSetting), timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
-			// The second await waits for the handshake itself to finish, after the task has been
-			// taken from the queue.
-			var result = await task;
-			// Trace logging happens only when scan logging is on and this acknowledge address is
-			// listed, so that a full result dump is not written for every call.
-			if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value))
-			{
-				_logger.LogTrace($"返回内部任务结果,Address:{addressPacket.EventAck},result:{result.ToJson()}");
-			}
-			// Only completed handshakes reach OnExecuteFinished. Exceptions skip it and are
-			// rethrown.
-			return OnExecuteFinished(result, addressPacket.EventBit);
-		}
-		catch (Exception ex)
-		{
-			// Errors are logged and rethrown unchanged, so callers still see the original
-			// exception and stack.
-			_logger.LogError(ex, "ReportHandshakeAsync");
-			throw;
-		}
-	}
-
-	/// <summary>
 	/// 上位机执行流程：异步版本
 	/// 同时只允许一个相同[地址<see cref="Address"/>]的任务进行，通过异步方法实现，存在等待的情况
 	/// </summary>
@@ -365,7 +310,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 			// The input and return sequences are passed as given. They are enumerated when the
 			// queued task runs, not at this point.
 			var task = await limitedConcurrencyTaskCollection.AddTask(async () => await
-			CoreReportHandshakeAsync(eventBit, eventAck, addressInputs, addressReturns, inputs, returns,
+			SendDataWithReturnAsync(eventBit, eventAck, addressInputs, inputs, addressReturns, returns,
 			timingSetting), timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 			var result = await task;
 			if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value))
@@ -405,10 +350,9 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 			var limitedConcurrencyTaskCollection = GetLimitedConcurrencyTaskCollectionByAddress(eventBit);
 			//获取超时设置 注意NoInteractionCommunicator构造函数中有对Config.TimingSetting是否为空的检查
 			timingSetting = timingSetting ?? Config.TimingSetting;
-			// The parameter object is built inside the lambda, so it is created only when the
-			// queue runs this task.
+			// A missing acknowledge becomes an address without a value, so nothing is awaited.
 			var task = await limitedConcurrencyTaskCollection.AddTask(async () => await
-			CoreReportHandshakeWithResultAsync<TInput, TResult>(new HandshakeTaskParameter(eventBit, eventAck, dataInput, dataReturn, input),
+			SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, ToAddress(eventAck), dataInput, dataReturn, input,
 			timingSetting), timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 			var result = await task;
 			if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value))

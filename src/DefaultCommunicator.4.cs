@@ -1,9 +1,5 @@
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators.Addresses;
-using Garretor.Comms.Internals;
-using Garretor.Comms.Interpreters;
-using Garretor.Timer.TimeTasks;
-using Garretor.Utils.TaskUtils;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -35,10 +31,10 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
         }
         try
         {
-            Address<TAddress>[] addressesInput = addressPacket.DataInput.HasValue ? new Address<TAddress>[] { addressPacket.DataInput.Value } : [];
-            // A null input is passed on as a null array rather than an array holding null, so no
+            Address<TAddress>[] addressesInput = addressPacket.DataInput.HasValue && input is not null ? new Address<TAddress>[] { addressPacket.DataInput.Value } : [];
+            // A null input is passed on as empty arrays rather than an array holding null, so no
             // value is written for it.
-            var inputs = (input is null) ? null : new object[] { input };
+            object[] inputs = (input is null) ? [] : new object[] { input };
             var taskCollection = GetLimitedConcurrencyTaskCollectionByAddress(addressPacket.EventBit);
             // When no timing is given, the configured default is used for every timeout, the
             // resend count and the spacing between queued calls.
@@ -52,19 +48,15 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
                     // The handshake is read as bool whatever TInput is; the input value goes out
                     // through addressesInput, which holds only the packet's DataInput address or
                     // is empty.
-                    var execResult = await _controller.EventInvokeAndWaitResultAsync<bool>(addressPacket, inputs
-                        , forceEnabled: false
-                        , sectionTimeout: timingSetting.BreakAsync2(), awaitEventTimeout: timingSetting.SingleEventTimeout
-                        , invokeFrameTimeout: timingSetting.InvocationFrameTimeout
-                        , resendCountDuringOverRemote: timingSetting.NumberAttemptsToResend
-                        , resendTimeSpanDuringOverRemote: timingSetting.TimeSpanCD
-                        , areCancel: AreCancelWhileOverRemote<bool>,
-                        addressesInput: addressesInput)
+                    var execResult = await ReportHandshakeWithEventBitResultAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputs, timingSetting)
                         .ConfigureAwait(false);
+                    await Accessor.SignalAccessor.WriteBoolAsync(addressPacket.EventBit, false);
+                    OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, addressPacket.EventBit, addressPacket.EventAck,
+                        false, execResult.Result, addressesInput.Select(a => a.Value), null, inputs, null);
 
                     return execResult;
 
-                }, cancellationToken: default, timeSpanCD: timingSetting.TimeSpanCD).ConfigureAwait(false);
+                }, cancellationToken: default, timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 
             var result = await task;
 
@@ -97,8 +89,8 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
         }
         try
         {
-            Address<TAddress>[] addressesInput = addressPacket.DataInput.HasValue ? new Address<TAddress>[] { addressPacket.DataInput.Value } : [];
-            var inputs = (input is null) ? null : new object[] { input };
+            Address<TAddress>[] addressesInput = addressPacket.DataInput.HasValue && input is not null ? new Address<TAddress>[] { addressPacket.DataInput.Value } : [];
+            object[] inputs = (input is null) ? [] : new object[] { input };
             var taskCollection = GetLimitedConcurrencyTaskCollectionByAddress(addressPacket.EventBit);
             timingSetting = timingSetting ?? Config.TimingSetting;
             var task = await taskCollection
@@ -106,19 +98,15 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
                 {
                     // forceEnabled is the only difference from ReportHandshakeAsync; both methods
                     // share the same queue for the event bit.
-                    var execResult = await _controller.EventInvokeAndWaitResultAsync<bool>(addressPacket, inputs
-                        , forceEnabled: true//强制
-                        , sectionTimeout: timingSetting.BreakAsync2(), awaitEventTimeout: timingSetting.SingleEventTimeout
-                        , invokeFrameTimeout: timingSetting.InvocationFrameTimeout
-                        , resendCountDuringOverRemote: timingSetting.NumberAttemptsToResend
-                        , resendTimeSpanDuringOverRemote: timingSetting.TimeSpanCD
-                        , areCancel: AreCancelWhileOverRemote<bool>,
-                        addressesInput: addressesInput)
+                    var execResult = await ReportHandshakeWithEventBitResultForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputs, timingSetting)//强制
                         .ConfigureAwait(false);
+                    await Accessor.SignalAccessor.WriteBoolForceAsync(addressPacket.EventBit, false);
+                    OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, addressPacket.EventBit, addressPacket.EventAck,
+                        false, execResult.Result, addressesInput.Select(a => a.Value), null, inputs, null);
 
                     return execResult;
 
-                }, cancellationToken: default, timeSpanCD: timingSetting.TimeSpanCD).ConfigureAwait(false);
+                }, cancellationToken: default, timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 
             var result = await task;
 
@@ -153,18 +141,12 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
                 {
                     // This overload sends the inputs as given and passes no input addresses, so
                     // the packet decides where the values are written.
-                    var execResult = await _controller.EventInvokeAndWaitResultAsync<bool>(addressPacket, inputs
-                        , forceEnabled: false
-                        , sectionTimeout: timingSetting.BreakAsync2(), awaitEventTimeout: timingSetting.SingleEventTimeout
-                        , invokeFrameTimeout: timingSetting.InvocationFrameTimeout
-                        , resendCountDuringOverRemote: timingSetting.NumberAttemptsToResend
-                        , resendTimeSpanDuringOverRemote: timingSetting.TimeSpanCD
-                        , areCancel: AreCancelWhileOverRemote<bool>)
+                    var execResult = await SendDataNoEventBitOffAsync(addressPacket, inputs, timingSetting)
                         .ConfigureAwait(false);
 
                     return execResult;
 
-                }, cancellationToken: default, timeSpanCD: timingSetting.TimeSpanCD).ConfigureAwait(false);
+                }, cancellationToken: default, timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 
             var result = await task;
 

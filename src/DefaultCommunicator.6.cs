@@ -21,12 +21,9 @@ namespace Garretor.Comms.Communicators
 {
     public class DefaultCommunicator<TAddress, TEle> : DefaultNoInteractionCommunicator<TAddress, TEle>, ICommunicator<TAddress>, IHostedService, IDisposable, IInternalCommunicator<TAddress>
     {
-        private readonly object _syncStatusChanged = new object();
         private readonly ConcurrentDictionary<Address<TAddress>, object> _addressSyncObjects = new ConcurrentDictionary<Address<TAddress>, object>();
-        private readonly ConcurrentDictionary<Address<TAddress>, ILimitedConcurrencyTaskCollection> _limitedConcurrencyTaskCollections = new ConcurrentDictionary<Address<TAddress>, ILimitedConcurrencyTaskCollection>();
         private readonly Accessors.IAccessor<TAddress, TEle> _accessor;
         private readonly ISingleExecutionTimer _monitoringTimer;
-        private readonly ConcurrentDictionary<Address<TAddress>, bool> _monitoringEventAcks = new ConcurrentDictionary<Address<TAddress>, bool>();
         private readonly ConcurrentDictionary<Address<TAddress>, bool> _monitoringEventBits = new ConcurrentDictionary<Address<TAddress>, bool>();
         private readonly ConcurrentDictionary<Address<TAddress>, CommandBase<TAddress>> _monitoringCommands = new ConcurrentDictionary<Address<TAddress>, CommandBase<TAddress>>();
         private readonly ConcurrentDictionary<Address<TAddress>, Task> _noticeTasks = new ConcurrentDictionary<Address<TAddress>, Task>();
@@ -47,8 +44,6 @@ namespace Garretor.Comms.Communicators
         /// 执行完成
         /// </summary>
         public event EventHandler<ExecuteCode> ExecuteFinished;
-        private bool _starting = false;
-        private bool _stopting = false;
         private bool disposedValue;
         private bool _hadError;
         private readonly ConcurrentDictionary<Address<TAddress>, TEle> _monitoringIndexs = new ConcurrentDictionary<Address<TAddress>, TEle>();
@@ -63,10 +58,6 @@ namespace Garretor.Comms.Communicators
         /// </summary>
         public bool IsEnable { get; private set; }
 
-        /// <summary>
-        /// 远程是否在线
-        /// </summary>
-        private bool RemoteIsOnline => !Config.HeartbeatConfig.Enable ? true : Heart.RemoteIsOnline;
 
         public IHeart Heart { get; }
         #region 构造函数
@@ -96,12 +87,6 @@ namespace Garretor.Comms.Communicators
             Check.NotNull(serializationFactory, nameof(serializationFactory));
             Check.NotNull(indexProcessor, nameof(indexProcessor));
             Check.NotNull(logger, nameof(logger));
-            // A heart is required only when heartbeat is enabled; RemoteIsOnline never touches it
-            // otherwise.
-            if (config.HeartbeatConfig.Enable)
-            {
-                Check.NotNull(heart, nameof(heart));
-            }
             Config = config;
             _accessor = accessor;
             _monitoringTimer = singleExecutionTimer;
@@ -141,33 +126,6 @@ namespace Garretor.Comms.Communicators
             Error?.Invoke(this, e);
         }
 
-        /// <summary>
-        /// 检查远端 是通迅
-        /// </summary>
-        /// <param name="code"></param>
-        /// <returns></returns>
-        private bool CheckRemoteOnline(out ExecuteCode code)
-        {
-            // With heartbeat disabled the remote is always considered online, so this check only
-            // fails when heartbeat is enabled.
-            if (!RemoteIsOnline)
-            {
-                // An opened accessor with a silent remote is reported as CommOffline; otherwise
-                // the local accessor is the cause.
-                if (_accessor.OpendSucceed)
-                {
-                    code = ExecuteCode.CommOffline;
-                    return false;
-                }
-                else
-                {
-                    code = ExecuteCode.AccessorClosed;
-                    return false;
-                }
-            }
-            code = ExecuteCode.Successed;
-            return true;
-        }
         /// <summary>
         /// 在通迅本机执行后触发
         /// </summary>
@@ -246,22 +204,6 @@ namespace Garretor.Comms.Communicators
         {
             var syncObject = _addressSyncObjects.GetOrAdd(address, (x) => new object());
             return syncObject;
-        }
-        /// <summary>
-        /// 获取写入通迅地址
-        /// </summary>
-        /// <param name="address"></param>
-        /// <returns></returns>
-        private ILimitedConcurrencyTaskCollection GetLimitedConcurrencyTaskCollectionByAddress(Address<TAddress> address)
-        {
-            var taskCollection = _limitedConcurrencyTaskCollections.GetOrAdd(address, (x) =>
-            {
-                // Concurrency of 1 per address, using the TimeSpanCD from the config at the time
-                // the collection is first created; later SetTiming calls do not change existing
-                // collections.
-                return new LimitedConcurrencyTaskCollection(1, Config.TimingSetting.TimeSpanCD);
-            });
-            return taskCollection;
         }
         #endregion
 

@@ -1,7 +1,6 @@
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators.Addresses;
 using Garretor.Comms.Heartbeats;
-using Garretor.Timers;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using System;
@@ -24,6 +23,7 @@ namespace Garretor.Comms.Communicators
         ICommunicator<TAddress, TEle, TConfig>,
         ICommunicator<TAddress>,
         IInternalCommunicator<TAddress>
+        where TAddress : struct
         where TEle : Enum
         where TConfig : CommunicatorConfig<TAddress>, new()
     {
@@ -41,7 +41,7 @@ namespace Garretor.Comms.Communicators
         {
             // The inputs are turned into an array once. The enumerable is then not enumerated
             // again, and the later report receives the original sequence.
-            var result = await SendDataNoEventBitOffAsync(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInputs, inputs.ToArray(), timingSetting);
+            var result = await ReportHandshakeWithEventBitResultAsync(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInputs, null, inputs.ToArray(), timingSetting);
             // The trace fires only when the acknowledgement address is in the configured list. An
             // empty list traces nothing for this overload.
             if (Config.ScanEventAcksLog.Enable &&
@@ -70,7 +70,7 @@ namespace Garretor.Comms.Communicators
         ///<inheritdoc cref="SendDataNoEventBitOffAsync(ActionAddressPacketMultiple{TAddress}, IEnumerable{object}, TimingSetting)"/>
         public async Task<ExecuteResult<bool>> SendDataNoEventBitOffAsync<TInput>(ActionAddressPacket<TAddress> addressPacket, TInput input, TimingSetting timingSetting)
         {
-            var result = await SendDataNoEventBitOffAsync(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInput, input!, timingSetting);
+            var result = await ReportHandshakeWithEventBitResultAsync(addressPacket.EventBit, addressPacket.EventAck, [addressPacket.DataInput!], null, [input!], timingSetting);
             // Here an empty address list means every acknowledgement address is traced. Only a
             // non-empty list narrows tracing to the listed addresses.
             if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value)))
@@ -102,7 +102,7 @@ namespace Garretor.Comms.Communicators
         /// <exception cref="DeviceCommunicationException"></exception>
         public async Task<ExecuteResult<bool>> SendDataNoEventBitOffForceAsync(ActionAddressPacketMultiple<TAddress> addressPacket, IEnumerable<object> inputs, TimingSetting timingSetting)
         {
-            var result = await SendDataNoEventBitOffForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInputs, inputs.ToArray(), timingSetting);
+            var result = await ReportHandshakeWithEventBitResultForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressPacket.DataInputs, null, inputs.ToArray(), timingSetting);
             if (Config.ScanEventAcksLog.Enable &&
                 Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value))
             {
@@ -128,7 +128,7 @@ namespace Garretor.Comms.Communicators
             // and the status report. Example: one input 5 gives inputs [5] and one input address.
             Address<TAddress>[] addressesInput = [addressPacket.DataInput!];
             object[] inputs = [input!];
-            var result = await SendDataNoEventBitOffForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, inputs, timingSetting);
+            var result = await ReportHandshakeWithEventBitResultForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputs, timingSetting);
             // This overload traces only listed addresses. An empty list traces nothing, unlike the
             // generic return-value overloads.
             if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value))
@@ -163,7 +163,7 @@ namespace Garretor.Comms.Communicators
         /// <exception cref="DeviceCommunicationException"></exception>
         public async Task<ExecuteResult<TResult>> SendDataNoEventBitOffAsync<TInput, TResult>(Address<TAddress> eventBit, Address<TAddress> eventAck, Address<TAddress>[] addressesInput, object[] inputs, Address<TAddress> addressReturn, TimingSetting timingSetting)
         {
-            var sendResult = await SendDataNoEventBitOffAsync(eventBit, eventAck, addressesInput, inputs, timingSetting);
+            var sendResult = await ReportHandshakeWithEventBitResultAsync(eventBit, eventAck, addressesInput, null, inputs, timingSetting);
             // An empty address list traces every acknowledgement, as in the single-input
             // overloads. A non-empty list traces only the listed addresses.
             if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
@@ -270,9 +270,10 @@ namespace Garretor.Comms.Communicators
         ///<inheritdoc cref="SendDataNoEventBitOffAsync{TInput, TResult}(Address{TAddress}, Address{TAddress}, IEnumerable{Address{TAddress}}, IEnumerable{object}, Address{TAddress}, TimingSetting)"/>
         private async Task<ExecuteResult<TResult>> SendDataNoEventBitOffAsync<TInput, TResult>(Address<TAddress> eventBit, Address<TAddress> eventAck, Address<TAddress>? addressesInput, Address<TAddress> addressReturn, TInput input, TimingSetting timingSetting)
         {
-            // The nullable input address is wrapped as given. A null address reaches the inner
-            // send as a null element of the array.
-            return await SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, eventAck, [addressesInput!], [input!], addressReturn, timingSetting);
+            // An absent input address (null or without a value) sends no input: both arrays are
+            // empty.
+            bool hasInput = addressesInput?.HasValue == true;
+            return await SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, eventAck, hasInput ? [addressesInput!] : [], hasInput ? [input!] : [], addressReturn, timingSetting);
         }
         #endregion
 
@@ -295,7 +296,7 @@ namespace Garretor.Comms.Communicators
         {
             // The forced send keeps its write even when a manual task is active. Its code decides
             // whether the return address is read.
-            var sendResult = await SendDataNoEventBitOffForceAsync(eventBit, eventAck, addressesInput, inputs, timingSetting);
+            var sendResult = await ReportHandshakeWithEventBitResultForceAsync(eventBit, eventAck, addressesInput, null, inputs, timingSetting);
             if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
             {
                 _logger.LogTrace(string.Format("拿到通知结果,Address:{0},result:{1}", eventAck!, sendResult.ToJson()));
@@ -388,8 +389,9 @@ namespace Garretor.Comms.Communicators
         private async Task<ExecuteResult<TResult>> SendDataNoEventBitOffForceAsync<TInput, TResult>(Address<TAddress> eventBit, Address<TAddress> eventAck, Address<TAddress> addressesInput, Address<TAddress> addressReturn, TInput input, TimingSetting timingSetting)
         {
             // A single address and input become one-element arrays, so they go through the same
-            // forced path as multiple inputs.
-            return await SendDataNoEventBitOffForceAsync<TInput, TResult>(eventBit, eventAck, [addressesInput], [input!], addressReturn, timingSetting);
+            // forced path as multiple inputs; an absent input address sends no input.
+            bool hasInput = addressesInput?.HasValue == true;
+            return await SendDataNoEventBitOffForceAsync<TInput, TResult>(eventBit, eventAck, hasInput ? [addressesInput] : [], hasInput ? [input!] : [], addressReturn, timingSetting);
         }
         #endregion
     }

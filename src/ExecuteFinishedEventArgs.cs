@@ -1,5 +1,4 @@
 using Garretor.Comms.Accessors;
-using Garretor.Comms.SyntaxDescription;
 using Microsoft.Extensions.Logging;
 using System.Buffers;
 using System.Buffers.Binary;

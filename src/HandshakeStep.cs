@@ -12,6 +12,8 @@ namespace Garretor.Comms.Communicators {
         WriteReturn,             // Step 3: Responder writes return into DataReturn
         SetEventAckOn,           // Step 4: Responder sets EventAck = ON
         GetEventAckOn,           // Step 4: Responder gets EventAck is ON
+        ReplyResultOk,           // Step 4: Operator got EventAck in time
+        ReplyResultFailed,       // Step 4: Operator got no EventAck in time
         /// <summary>
         /// Raised when EventAck is still on from an earlier cycle as a new request arrives.
         /// </summary>

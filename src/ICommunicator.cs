@@ -1,5 +1,4 @@
 using Garretor.Comms.Accessors;
-using Garretor.Timer;
 using Microsoft.Extensions.Hosting;
 
 namespace Garretor.Comms.Communicators {
@@ -10,5 +9,14 @@ namespace Garretor.Comms.Communicators {
     public interface ICommunicator<TAddress, TWAreaEle, TConfig> : ICommunicator<TAddress>, IHostedService, System.IDisposable {
 
         IAccessor<TAddress, TWAreaEle, TConfig> Accessor { get; }
+    }
+}
+
+namespace Garretor.Comms.Communicators {
+
+    /// <summary>
+    /// Communicator as command handlers see it.
+    /// </summary>
+    public interface ICommunicator<TAddress> {
     }
 }

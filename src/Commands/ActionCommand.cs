@@ -1,6 +1,5 @@
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators.Addresses;
-using Garretor.Comms.Communicators.Helpers;
 using Garretor.Comms.Contracts;
 using Microsoft.Extensions.Logging;
 using System.Buffers;

@@ -1,7 +1,6 @@
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators;
 using Garretor.Comms.Communicators.Addresses;
-using Garretor.Comms.Communicators.Helpers;
 using Garretor.Comms.Contracts;
 using Microsoft.Extensions.Logging;
 using System;
@@ -107,7 +106,7 @@ namespace Garretor.Comms.Communicators.Commands
             ((IInternalCommunicator<TAddress>)e.Communicator).OnHandshakeStatusChanged(false, HandshakeStep.SetEventAckOn,
                 Address.EventBit,
                 Address.EventAck,
-                true, true, null, new TAddress[] { Address.DataReturn }, null, replyResult);
+                true, true, null, new TAddress[] { Address.DataReturn }, null, new object[] { e.Result });
 
 
         }
