@@ -350,9 +350,10 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 			var limitedConcurrencyTaskCollection = GetLimitedConcurrencyTaskCollectionByAddress(eventBit);
 			//获取超时设置 注意NoInteractionCommunicator构造函数中有对Config.TimingSetting是否为空的检查
 			timingSetting = timingSetting ?? Config.TimingSetting;
-			// A missing acknowledge becomes an address without a value, so nothing is awaited.
+			// A missing acknowledge becomes an address without a value, so nothing is awaited; a
+			// missing return address reads no value.
 			var task = await limitedConcurrencyTaskCollection.AddTask(async () => await
-			SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, ToAddress(eventAck), dataInput, dataReturn, input,
+			SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, ToAddress(eventAck), dataInput, dataReturn ?? new Address<TAddress>(), input,
 			timingSetting), timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 			var result = await task;
 			if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value))

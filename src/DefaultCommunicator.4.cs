@@ -36,12 +36,12 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
             // value is written for it.
             object[] inputs = (input is null) ? [] : new object[] { input };
             var taskCollection = GetLimitedConcurrencyTaskCollectionByAddress(addressPacket.EventBit);
-            // When no timing is given, the configured default is used for every timeout, the
-            // resend count and the spacing between queued calls.
+            // When no timing is given, the configured default is used for every timeout and for
+            // the time a call may wait in the queue.
             timingSetting = timingSetting ?? Config.TimingSetting;
             // AddTask queues the call in the collection for this event bit and returns the inner
             // task, which is awaited separately below; two calls on the same event bit therefore
-            // wait for each other and are spaced by TimeSpanCD.
+            // wait for each other, at most TimeSpanCD.
             var task = await taskCollection
                 .AddTask(async () =>
                 {

@@ -31,7 +31,7 @@ public class LifecycleTests
         Assert.Equal(1, heart.Stops);
         await Wait.Until(() => rig.Log.Has(LogLevel.Information, "扫描线程已退出"));
         // Without the scan loop no EventAck is seen.
-        Assert.Equal(ExecuteCode.ErrorHandshakeT1Timeout, (await rig.Communicator.ReportHandshakeAsync(Packet, (short)5)).Code);
+        Assert.Equal(ExecuteCode.ErrorHandshakeT1Timeout, (await rig.Communicator.ReportHandshakeAsync(Packet, (short)5, Rig.ShortWait)).Code);
     }
 
     [Fact]

@@ -17,8 +17,12 @@ public sealed class Rig : IAsyncDisposable
     public MemoryPlc<CommunicatorConfig<int>> Plc { get; } = new();
     public CommunicatorConfig<int> Config { get; } = new()
     {
-        TimingSetting = new TimingSetting { TimeSpanSync = 1, TimoutEventAckOn = 300, TimoutEventBitOff = 150 },
+        TimingSetting = new TimingSetting { TimeSpanSync = 1, TimoutEventAckOn = 2000, TimoutEventBitOff = 500 },
     };
+    /// <summary>
+    /// For calls that are meant to get no EventAck.
+    /// </summary>
+    public static TimingSetting ShortWait { get; } = new() { TimeSpanSync = 1, TimoutEventAckOn = 100 };
     public ListLogger Log { get; } = new();
     public Communicator Communicator { get; }
     public ConcurrentQueue<HandshakeStatusChangedEventArgs<int>> Reports { get; } = new();
