@@ -55,6 +55,22 @@ public class CommandTests
     }
 
     [Fact]
+    public async Task CommandWithoutEventAck_EndsWithTheTimeout_WithoutCallingHandlers()
+    {
+        await using var rig = await Rig.StartAsync(c => c.TimingSetting.TimoutEventAckOn = 100);
+        var command = new ShortAction(ActionPacket, rig.Log.For<ActionCommand<int, short>>());
+        var calls = 0;
+        command.CommandReceived += (_, _) => calls++;
+        rig.Communicator.RegisterCommand(command);
+
+        var result = await rig.Communicator.ProcessCommandAsync(1, 2);
+
+        Assert.Equal(ExecuteCode.ErrorHandshakeT1Timeout, result.Code);
+        Assert.Equal(0, calls);
+        Assert.False(rig.Plc.Bit(1));
+    }
+
+    [Fact]
     public async Task InputThatDoesNotDecode_DropsTheCommand_ButIndexModeCallsWithNull()
     {
         await using var rig = await CommandRig(1);
