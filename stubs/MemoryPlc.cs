@@ -60,10 +60,7 @@ namespace Garretor.Comms.Stubs
             }
         }
 
-        /// <summary>
-        /// Writes words into memory, as the device does.
-        /// </summary>
-        public void SetWords(int address, params short[] words)
+        private void SetWords(int address, params short[] words)
         {
             lock (_sync)
             {

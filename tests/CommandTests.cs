@@ -184,6 +184,9 @@ public class CommandTests
         [HandshakeStep.SetEventBitOn, HandshakeStep.ReplyResultOk, HandshakeStep.ClearInput, .. steps];
 }
 
+public sealed class SquareFunction(FunctionAddressPacket<int> address, ILogger<FunctionCommand<int, short, int>> logger)
+    : FunctionCommand<int, short, int>(address, null, logger);
+
 public sealed class ShortAction(ActionAddressPacket<int> address, ILogger<ActionCommand<int, short>> logger)
     : ActionCommand<int, short>(address, null, logger);
 

@@ -79,3 +79,19 @@ public sealed class TestHeart : IHeart
     public Task StartAsync(CancellationToken cancellationToken) { Starts++; return Task.CompletedTask; }
     public Task StopAsync(CancellationToken cancellationToken) { Stops++; return Task.CompletedTask; }
 }
+
+/// <summary>
+/// Polls until the condition holds, at most the given time.
+/// </summary>
+public static class Wait
+{
+    public static async Task Until(Func<bool> condition, int milliseconds = 3000)
+    {
+        var end = DateTime.Now.AddMilliseconds(milliseconds);
+        while (!condition() && DateTime.Now < end)
+        {
+            await Task.Delay(5);
+        }
+        Assert.True(condition());
+    }
+}
