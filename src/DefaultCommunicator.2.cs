@@ -27,7 +27,8 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
     /// <summary>
     /// Runs one command the controller raised: waits for eventAck, reads and decodes the command's
     /// input block, calls its handler and then clears eventBit. The returned code is Success once
-    /// the acknowledgement arrives, even if reading or decoding the input later fails.
+    /// the acknowledgement arrives, unless reading the input then fails; a failed decode still
+    /// returns Success.
     /// </summary>
     public async Task<ExecuteResult> ProcessCommandAsync(Address<TAddress> eventBit,Address<TAddress> eventAck,  Address<TAddress> index = null)
     {
@@ -78,8 +79,9 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                     var readInput = Accessor.DataAccessor.ReadArray(inputAddress, inputCount, true);
                     if (readInput.Code != ExecuteCode.Success)
                     {
-                        // On a failed input read the handler is never called, but eventBit is
-                        // still cleared below.
+                        // On a failed input read the handler is never called and the read's code
+                        // is returned, but eventBit is still cleared below.
+                        result.Code = readInput.Code;
                         return;
                     }
 
@@ -200,9 +202,10 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                 if (readRes.Code != ExecuteCode.Success)
                 {
                     
-                    // An early return here skips clearing eventBit, so the bit stays set after a
-                    // failed return read.
-                    return new ExecuteResult(readRes.Code);
+                    // A failed return read ends the loop with its code; eventBit is still cleared
+                    // below.
+                    result = new ExecuteResult(readRes.Code);
+                    break;
                 }
                 var stream = new ShortMemoryStream(readRes.Result as short[]);
                 if (ret.Deserialize(stream))

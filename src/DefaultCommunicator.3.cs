@@ -356,7 +356,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig> : DefaultNoInt
 			SendDataNoEventBitOffAsync<TInput, TResult>(eventBit, ToAddress(eventAck), dataInput, dataReturn ?? new Address<TAddress>(), input,
 			timingSetting), timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 			var result = await task;
-			if (Config.ScanEventAcksLog.Enable && Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value))
+			if (Config.ScanEventAcksLog.Enable && eventAck.HasValue && Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value))
 			{
 				_logger.LogTrace($"返回内部任务结果,Address:{eventAck},result:{result.ToJson()}");
 			}

@@ -36,14 +36,20 @@ namespace Garretor.Comms.Communicators
                 _starting = true;
             }
 
-            //心跳字芯 启动
-            if (Config.HeartbeatConfig.Enable)
-                await Heart.StartAsync(cancellationToken);
+            try
+            {
+                //心跳字芯 启动
+                if (Config.HeartbeatConfig.Enable)
+                    await Heart.StartAsync(cancellationToken);
 
-            // Enabled only after the heartbeat start completes, so a failed heartbeat start leaves
-            // IsEnable false but _starting still true.
-            IsEnable = true;
-            _starting = false;
+                // Enabled only after the heartbeat start completes, so a failed heartbeat start
+                // leaves IsEnable false; _starting is cleared either way, so a later start can run.
+                IsEnable = true;
+            }
+            finally
+            {
+                _starting = false;
+            }
 
             //扫描线程启动
             ScanThreadStart();
@@ -56,8 +62,8 @@ namespace Garretor.Comms.Communicators
         /// </summary>
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
-            // This subscription runs on every call, including calls that return early below, so
-            // repeated stops add the handler again.
+            // Removed before it is added, so repeated stops keep one subscription.
+            _existScan -= ScanException;
             _existScan += ScanException;
             //互斥状态处理
             lock (_syncStatusChanged)
@@ -67,14 +73,21 @@ namespace Garretor.Comms.Communicators
                 _stopting = true;
             }
 
-            //心跳字芯 停止
-            if (Config.HeartbeatConfig.Enable)
-                await Heart.StopAsync(cancellationToken);
+            try
+            {
+                //心跳字芯 停止
+                if (Config.HeartbeatConfig.Enable)
+                    await Heart.StopAsync(cancellationToken);
 
-            // IsRun is cleared only after the heartbeat has stopped.
-            IsRun = false;
-            IsEnable = false;
-            _stopting = false;
+                // IsRun is cleared only after the heartbeat has stopped; _stopting is cleared
+                // either way, so a later stop can run.
+                IsRun = false;
+                IsEnable = false;
+            }
+            finally
+            {
+                _stopting = false;
+            }
 
         }
     }

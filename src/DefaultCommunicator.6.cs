@@ -159,16 +159,22 @@ namespace Garretor.Comms.Communicators
                 if (_starting || IsEnable) return;
                 _starting = true;
             }
-            if (Config.HeartbeatConfig.Enable)
+            try
             {
-                // Heartbeat starts before the timer so the first scans see a current online state.
-                await Heart.StartAsync(cancellationToken);
+                if (Config.HeartbeatConfig.Enable)
+                {
+                    // Heartbeat starts before the timer so the first scans see a current online state.
+                    await Heart.StartAsync(cancellationToken);
+                }
+                _monitoringTimer.Start();
+                IsEnable = true;
             }
-            _monitoringTimer.Start();
-            IsEnable = true;
-            // The flags are cleared outside the lock after the awaited work; if the heartbeat
-            // start throws, _starting stays true.
-            _starting = false;
+            finally
+            {
+                // The flag is cleared outside the lock after the awaited work, also when the
+                // heartbeat start throws, so a later start can run.
+                _starting = false;
+            }
         }
 
 
@@ -184,13 +190,19 @@ namespace Garretor.Comms.Communicators
                 if (_stopting || !IsEnable) return;
                 _stopting = true;
             }
-            if (Config.HeartbeatConfig.Enable)
+            try
             {
-                await Heart.StopAsync(cancellationToken);
+                if (Config.HeartbeatConfig.Enable)
+                {
+                    await Heart.StopAsync(cancellationToken);
+                }
+                _monitoringTimer.Stop();
+                IsEnable = false;
             }
-            _monitoringTimer.Stop();
-            IsEnable = false;
-            _stopting = false;
+            finally
+            {
+                _stopting = false;
+            }
         }
         #endregion
 
@@ -478,28 +490,36 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         private async Task OnCommandAsync(CommandBase<TAddress> command)
         {
-            await Task.Run(async () =>
+            try
             {
-                // Commands whose input type is Empty skip the data read and receive a null
-                // contract.
-                if (command.TInputType == typeof(Empty))
+                await Task.Run(async () =>
                 {
-                    await command.HandleReceivedCommandAsync(this, null);
-                    return;
-                }
-                var deserializer = _serializationFactory.GetDeserializer(command.TInputType);
-                // Reads exactly the deserializer's Length elements from the command's input area;
-                // a failed read or a failed deserialize drops the command silently.
-                ExecuteResult<TEle[]> result = _accessor.DataAccessor.ReadArray(((dynamic)command).Address.DataInput, deserializer.Length);
-                if (result.Code != ExecuteCode.Successed)
-                {
-                    return;
-                }
-                if (deserializer.TryDeserialize(result.Result, out var contract))
-                {
-                    await command.HandleReceivedCommandAsync(this, contract);
-                }
-            }).ConfigureAwait(false);
+                    // Commands whose input type is Empty skip the data read and receive a null
+                    // contract.
+                    if (command.TInputType == typeof(Empty))
+                    {
+                        await command.HandleReceivedCommandAsync(this, null);
+                        return;
+                    }
+                    var deserializer = _serializationFactory.GetDeserializer(command.TInputType);
+                    // Reads exactly the deserializer's Length elements from the command's input area;
+                    // a failed read or a failed deserialize drops the command silently.
+                    ExecuteResult<TEle[]> result = _accessor.DataAccessor.ReadArray(((dynamic)command).Address.DataInput, deserializer.Length);
+                    if (result.Code != ExecuteCode.Successed)
+                    {
+                        return;
+                    }
+                    if (deserializer.TryDeserialize(result.Result, out var contract))
+                    {
+                        await command.HandleReceivedCommandAsync(this, contract);
+                    }
+                }).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                // The scan does not await this task, so a failure is logged here.
+                _logger.LogError(e, nameof(OnCommandAsync));
+            }
         }
         #endregion
 
@@ -586,10 +606,8 @@ namespace Garretor.Comms.Communicators
 
         public async Task<ExecuteResult> ReportDirectAsync<TInput>(DirectAddressPacket<TAddress> dataInput, TInput input)
         {
-            // ReportDirect already raises ExecuteFinished, so this wrapper raises it a second time
-            // for the same result.
-            var result = await Task.Run(() => ReportDirect(dataInput, input)).ConfigureAwait(false);
-            return OnExecuteFinished(result);
+            // ReportDirect already raises ExecuteFinished for this result.
+            return await Task.Run(() => ReportDirect(dataInput, input)).ConfigureAwait(false);
         }
         #endregion
 
@@ -799,7 +817,7 @@ namespace Garretor.Comms.Communicators
                 ExecuteResult<int> setResult = null;
                 // With no input area, as in the handshake without input, only the event bit is
                 // raised.
-                if (dataInput.HasValue)
+                if (dataInput?.HasValue == true)
                 {
                     setResult = SetData(dataInput, input);
                     if (setResult.Code != ExecuteCode.Successed)
@@ -816,12 +834,9 @@ namespace Garretor.Comms.Communicators
                 {
                     return new ExecuteResult<bool>(result);
                 }
-                // Registering the acknowledgement address before waiting lets the next
-                // ScanEventAcks pass pick it up.
-                _monitoringEventAcks.TryAdd(eventAck, false);
                 var b = await WaitForReplyAsync(eventAck, timingSetting.TimeSpanCD);
                 //关闭写入索引位
-                if (dataInput.HasValue)
+                if (dataInput?.HasValue == true)
                 {
                     // The input area is reset over the element count SetData reported, whether or
                     // not the acknowledgement arrived.
@@ -898,9 +913,11 @@ namespace Garretor.Comms.Communicators
             // if ScanEventAcks starts it first the continuation sees RanToCompletion and reports
             // true, otherwise it sees Canceled and reports false.
             var noticeTask = new Task(() => { }, new CancellationTokenSource(timeout).Token);
-            // TryAdd keeps an existing entry, so a second wait on the same acknowledgement address
-            // before the first is removed gets a task nobody starts and can only time out.
-            _noticeTasks.TryAdd(eventAck, noticeTask);
+            // The new task replaces one left by an earlier wait that timed out.
+            _noticeTasks[eventAck] = noticeTask;
+            // Registering the acknowledgement address after its notice task lets the next
+            // ScanEventAcks pass pick it up and start that task.
+            _monitoringEventAcks.TryAdd(eventAck, false);
             // The continuation runs whether the notice task completes or is canceled, so this
             // await never throws on timeout; the outcome is carried only by the returned bool.
             return await noticeTask.ContinueWith(t =>
@@ -947,10 +964,10 @@ namespace Garretor.Comms.Communicators
             {
                 if (disposing)
                 {
-                    // The accessor is disposed before the timer is stopped, so a tick already
-                    // running may still use it.
-                    _accessor.Dispose();
+                    // The timer is stopped before the accessor is disposed, so no later tick uses
+                    // it.
                     _monitoringTimer.Stop();
+                    _accessor.Dispose();
                 }
 
                 disposedValue = true;

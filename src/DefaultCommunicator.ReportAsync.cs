@@ -74,10 +74,9 @@ namespace Garretor.Comms.Communicators
 
                 // 等待通知
                 var resultTask = WaitForEventAckOnAsync(eventAck, timingSetting.TimoutEventAckOn);
-                // dataInputs is dereferenced here even when it was null or empty, so a null array
-                // throws at this point after the event bit is already on.
+                // A null dataInputs is reported as no input addresses.
                 OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
-                        true, false, dataInputs!.Select(a => a.Value), null, inputs, null);
+                        true, false, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 // This early return skips the TryAdd, the ack wait and the input clearing, so the
                 // written inputs stay on the device.
@@ -105,7 +104,7 @@ namespace Garretor.Comms.Communicators
                 {
                     SaveEventLog(eventAck, $"{DateTime.Now:HH:mm:ss.fff} T1超时。{sync.Item2}");
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs!.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
                 if (Config.AutoClearDataInput && !dataInputs.IsNullOrEmpty())
                 {
                     for (int i = 0; i < dataInputs!.Length; i++)
@@ -115,7 +114,7 @@ namespace Garretor.Comms.Communicators
                         Accessor.DataAccessor.Reset(dataInputs[i], returnIndexes![i], default, true);
                     }
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs!.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
                 {
@@ -203,7 +202,7 @@ namespace Garretor.Comms.Communicators
                 // 等待通知
                 var resultTask = WaitForEventAckOnAsync(eventAck, timingSetting.TimoutEventAckOn);
                 OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
-                        true, false, dataInputs!.Select(a => a.Value), null, inputs, null);
+                        true, false, dataInputs?.Select(a => a.Value), null, inputs, null);
                 // As in the non-force method, a failed raise returns only after the ack wait has
                 // already been started.
                 if (signalResult.Code != ExecuteCode.Success) return new ExecuteResult<bool>(signalResult);
@@ -226,7 +225,7 @@ namespace Garretor.Comms.Communicators
                 {
                     SaveEventLog(eventAck, $"{DateTime.Now:HH:mm:ss.fff} T1超时。{sync.Item2}");
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs!.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
                 if (Config.AutoClearDataInput && !dataInputs.IsNullOrEmpty())
                 {
                     for (int i = 0; i < dataInputs!.Length; i++)
@@ -234,7 +233,7 @@ namespace Garretor.Comms.Communicators
                         Accessor.DataAccessor.Reset(dataInputs[i], returnIndexes![i], default, true);
                     }
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs!.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
                 {

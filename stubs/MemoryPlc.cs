@@ -108,8 +108,14 @@ namespace Garretor.Comms.Stubs
 
         public ExecuteResult<bool> ReadBool(int address, bool immediate = false) => new ExecuteResult<bool>(ExecuteCode.Success, Bit(address));
 
-        public ExecuteResult<Word[]> ReadArray(int address, int count, bool immediate = false) =>
-            new ExecuteResult<Word[]>(ExecuteCode.Success, (Word[])(object)Words(address, count));
+        /// <summary>
+        /// Words at and past this address lie outside the device's memory: reading them fails.
+        /// </summary>
+        public int WordLimit { get; set; } = int.MaxValue;
+
+        public ExecuteResult<Word[]> ReadArray(int address, int count, bool immediate = false) => address + count > WordLimit
+            ? new ExecuteResult<Word[]>(ExecuteCode.Error)
+            : new ExecuteResult<Word[]>(ExecuteCode.Success, (Word[])(object)Words(address, count));
 
         public ExecuteResult WriteArray(int address, Word[] values, bool immediate = false)
         {

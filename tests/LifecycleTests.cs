@@ -15,11 +15,16 @@ public class LifecycleTests
         var rig = new Rig(c => c.HeartbeatConfig.Enable = true, heart);
         rig.Plc.Respond(1, 2, 100, 1, 500, words => words);
 
+        // A failed heartbeat start leaves the communicator stopped, and a later start runs.
+        heart.StartFails = true;
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rig.Communicator.StartAsync(default));
+        Assert.False(rig.Communicator.IsEnable);
+        heart.StartFails = false;
         await rig.Communicator.StartAsync(default);
         await rig.Communicator.StartAsync(default);
         Assert.True(rig.Communicator.IsEnable);
         Assert.True(rig.Communicator.IsRun);
-        Assert.Equal(1, heart.Starts);
+        Assert.Equal(2, heart.Starts);
         Assert.Equal(ExecuteCode.Success, (await rig.Communicator.ReportHandshakeAsync(Packet, (short)5)).Code);
 
         await rig.Communicator.StopAsync(default);

@@ -76,7 +76,8 @@ public sealed class TestHeart : IHeart
     public bool RemoteIsOnline { get; set; } = true;
     public int Starts { get; private set; }
     public int Stops { get; private set; }
-    public Task StartAsync(CancellationToken cancellationToken) { Starts++; return Task.CompletedTask; }
+    public bool StartFails { get; set; }
+    public Task StartAsync(CancellationToken cancellationToken) { Starts++; return StartFails ? Task.FromException(new InvalidOperationException("heartbeat")) : Task.CompletedTask; }
     public Task StopAsync(CancellationToken cancellationToken) { Stops++; return Task.CompletedTask; }
 }
 
