@@ -96,8 +96,8 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
             var task = await taskCollection
                 .AddTask(async () =>
                 {
-                    // forceEnabled is the only difference from ReportHandshakeAsync; both methods
-                    // share the same queue for the event bit.
+                    // The forced writes are the only difference from ReportHandshakeAsync; both
+                    // methods share the same queue for the event bit.
                     var execResult = await ReportHandshakeWithEventBitResultForceAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputs, timingSetting)//强制
                         .ConfigureAwait(false);
                     await Accessor.SignalAccessor.WriteBoolForceAsync(addressPacket.EventBit, false);
