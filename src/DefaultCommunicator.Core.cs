@@ -27,7 +27,7 @@ namespace Garretor.Comms.Communicators
         private readonly ConcurrentDictionary<Address<TAddress>, LimitedConcurrencyTaskCollection> _limitedConcurrencyTaskCollections = new ConcurrentDictionary<Address<TAddress>, LimitedConcurrencyTaskCollection>();
         private readonly ConcurrentDictionary<Address<TAddress>, bool> _monitoringEventAcks = new ConcurrentDictionary<Address<TAddress>, bool>();
         private bool _starting = false;
-        private bool _stopting = false;
+        private bool _stopping = false;
         private readonly ConcurrentDictionary<Address<TAddress>, (DateTime, int)> _monitoringEventAcksOff = new ConcurrentDictionary<Address<TAddress>, (DateTime, int)>();
         private readonly ConcurrentDictionary<Address<TAddress>, CommandBase<TAddress>> _commands = new ConcurrentDictionary<Address<TAddress>, CommandBase<TAddress>>();
         private readonly ConcurrentDictionary<Address<TAddress>, Action> _eventBitOffTimeouts = new ConcurrentDictionary<Address<TAddress>, Action>();
@@ -36,7 +36,7 @@ namespace Garretor.Comms.Communicators
         /// <summary>
         /// 扫描线程退出时触发,异常退出时带出异常
         /// </summary>
-        private event Action<Exception> _existScan;
+        private event Action<Exception> _scanExited;
 
         /// <summary>
         /// 执行完成
@@ -161,7 +161,7 @@ namespace Garretor.Comms.Communicators
                 {
                     exception = ex;
                 }
-                _existScan?.Invoke(exception);
+                _scanExited?.Invoke(exception);
             });
         }
 
@@ -256,7 +256,7 @@ namespace Garretor.Comms.Communicators
         }
 
         /// <inheritdoc/>
-        public void OnHandshakeStatusChanged(bool OriginalResult, HandshakeStep step, TAddress eventBitAddress, TAddress eventAckAddress,
+        public void OnHandshakeStatusChanged(bool isSender, HandshakeStep step, TAddress eventBitAddress, TAddress eventAckAddress,
             bool eventBitValue = false,
             bool eventAckValue = false,
             IEnumerable<TAddress> dataInputsAddress = null,
@@ -264,7 +264,7 @@ namespace Garretor.Comms.Communicators
             IEnumerable<object> inputs = null,
             IEnumerable<object> returns = null)
         {
-            HandshakeStatusChanged?.Invoke(this, new HandshakeStatusChangedEventArgs<TAddress>(OriginalResult, step, eventBitAddress, eventAckAddress,
+            HandshakeStatusChanged?.Invoke(this, new HandshakeStatusChangedEventArgs<TAddress>(isSender, step, eventBitAddress, eventAckAddress,
                 eventBitValue, eventAckValue, dataInputsAddress, dataReturnsAddress, inputs, returns));
         }
 

@@ -60,9 +60,8 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                     // dynamic is used because the command's Address packet type is only known per
                     // command; the DataInput member must exist at runtime or this throws.
                     TAddress inputAddress = ((dynamic)command).Address.DataInput;
-                    var ser = _serializationFactory.GetDeserializer(commandInputType);
+                    var (deserializer, inputCount) = _serializationFactory.GetDeserializer(commandInputType);
                     
-                    var inputCount = ser.Item2;
                     // DynamicData has no fixed size from the deserializer, so the block count
                     // comes from the command's own InputData layout.
                     if (commandInputType == typeof(DynamicData))
@@ -90,7 +89,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                     // when decoding fails, receiving null.
                     if (index?.HasValue == true)
                     {
-                        if (ser.Item1.TryDeserialize(readInput.Result, commandInputType, out val)) 
+                        if (deserializer.TryDeserialize(readInput.Result, commandInputType, out val)) 
                         {
                             await command.HandleReceivedCommandAsync(this, val);
                         }
@@ -130,7 +129,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                         }
                         // Without custom decoding, the handler runs only when TryDeserialize
                         // succeeds; otherwise the command is silently dropped.
-                        if (hasCustomDeserialize||ser.Item1.TryDeserialize(readInput.Result, commandInputType, out val))
+                        if (hasCustomDeserialize||deserializer.TryDeserialize(readInput.Result, commandInputType, out val))
                         {
                             OnHandshakeStatusChanged(false, HandshakeStep.ReadInput, eventBit, eventAck, true, false, new[]{inputAddress}, null, new[]{val}, null);
                             await command.HandleReceivedCommandAsync(this, val);
@@ -177,16 +176,16 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
             throw new ArgumentException("地址输入个数与入参个数不一致");
         }
 
-        var proResult = await ReportHandshakeWithEventBitResultAsync(eventBit, eventAck, addressesInput, null, inputs.ToArray(), timingSetting);
+        var sendResult = await ReportHandshakeWithEventBitResultAsync(eventBit, eventAck, addressesInput, null, inputs.ToArray(), timingSetting);
        
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
         {
-            _logger.LogTrace($"拿到通知结果,Address:{eventAck},result:{proResult.ToJson()}");
+            _logger.LogTrace($"拿到通知结果,Address:{eventAck},result:{sendResult.ToJson()}");
         }
        
         var result = new ExecuteResult(ExecuteCode.Error);
         
-        if (proResult.Code == ExecuteCode.Success)
+        if (sendResult.Code == ExecuteCode.Success)
         {
             result.Code = ExecuteCode.Success;
             int index = 0;
@@ -210,7 +209,7 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
                 var stream = new ShortMemoryStream(readRes.Result as short[]);
                 if (ret.Deserialize(stream))
                 {
-                    this.OnHandshakeStatusChanged(true, HandshakeStep.ReadReturn, eventBit, eventAck, false, proResult.Result, addressesInput.Select(a=>a.Value), addressesReturn.Select(a=>a.Value), inputs, new object[]{ret});
+                    this.OnHandshakeStatusChanged(true, HandshakeStep.ReadReturn, eventBit, eventAck, false, sendResult.Result, addressesInput.Select(a=>a.Value), addressesReturn.Select(a=>a.Value), inputs, new object[]{ret});
                 }
                 else
                 {
@@ -223,15 +222,15 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
         }
         else
         {
-            result=new ExecuteResult(proResult.Code);
+            result=new ExecuteResult(sendResult.Code);
         }
         // eventBit is cleared on every path that reaches here, whether or not the acknowledgement
         // succeeded, so the controller sees the handshake end.
         Accessor.SignalAccessor.WriteBool(eventBit.Value, false, true);
-        OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, eventBit, eventAck, false, proResult.Result,addressesInput.Select(a=>a.Value), null, inputs, returns);
+        OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, eventBit, eventAck, false, sendResult.Result,addressesInput.Select(a=>a.Value), null, inputs, returns);
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
         {
-            _logger.LogTrace($"内部任务完成,Address:{eventAck},result:{proResult.ToJson()}");
+            _logger.LogTrace($"内部任务完成,Address:{eventAck},result:{sendResult.ToJson()}");
         }
         return result;
     }
@@ -247,22 +246,22 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>:DefaultNoInter
         // Inputs are boxed to object so one send routine serves any TInput.
         object[] inputValues = inputs.Cast<object>().ToArray();
 
-        var r =
+        var sendResult =
            await ReportHandshakeWithEventBitResultAsync(addressPacket.EventBit, addressPacket.EventAck, addressesInput, null, inputValues,
                 timingSetting);
        
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value)))
         {
-            _logger.LogTrace($"拿到通知结果,Address:{addressPacket.EventAck},result:{r.ToJson()}");
+            _logger.LogTrace($"拿到通知结果,Address:{addressPacket.EventAck},result:{sendResult.ToJson()}");
         }
 
         Accessor.SignalAccessor.WriteBool(addressPacket.EventBit.Value, false, true);
-        OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, addressPacket.EventBit, addressPacket.EventAck, false, r.Result,addressesInput.Select(a=>a.Value),null,inputValues,null);
+        OnHandshakeStatusChanged(true, HandshakeStep.SetEventBitOff, addressPacket.EventBit, addressPacket.EventAck, false, sendResult.Result,addressesInput.Select(a=>a.Value),null,inputValues,null);
         if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(addressPacket.EventAck.Value)))
         {
-            _logger.LogTrace($"内部任务完成,Address:{addressPacket.EventAck},result:{r.ToJson()}");
+            _logger.LogTrace($"内部任务完成,Address:{addressPacket.EventAck},result:{sendResult.ToJson()}");
         }
-        return r;
+        return sendResult;
     }
     #endregion
 }

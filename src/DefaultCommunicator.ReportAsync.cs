@@ -51,7 +51,7 @@ namespace Garretor.Comms.Communicators
                         if (writeResult.Code != ExecuteCode.Success) return new ExecuteResult<bool>(writeResult.Code, false);
                         returnIndexes.Add(writeResult.Result);
                     }
-                    OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.WriteInput, eventBit.Value, eventAck.Value,
+                    OnHandshakeStatusChanged(isSender: true, HandshakeStep.WriteInput, eventBit.Value, eventAck.Value,
                         false, false, dataInputs!.Select(a => a.Value), null, inputs, null);
                     // The bit is driven low after the inputs are written, then held for
                     // TimeSpanSync, so the device sees a clean rising edge only once the data is
@@ -75,7 +75,7 @@ namespace Garretor.Comms.Communicators
                 // 等待通知
                 var resultTask = WaitForEventAckOnAsync(eventAck, timingSetting.TimoutEventAckOn);
                 // A null dataInputs is reported as no input addresses.
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
+                OnHandshakeStatusChanged(isSender: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
                         true, false, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 // This early return skips the TryAdd, the ack wait and the input clearing, so the
@@ -104,7 +104,7 @@ namespace Garretor.Comms.Communicators
                 {
                     SaveEventLog(eventAck, $"{DateTime.Now:HH:mm:ss.fff} T1超时。{sync.Item2}");
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(isSender: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
                 if (Config.AutoClearDataInput && !dataInputs.IsNullOrEmpty())
                 {
                     for (int i = 0; i < dataInputs!.Length; i++)
@@ -114,7 +114,7 @@ namespace Garretor.Comms.Communicators
                         Accessor.DataAccessor.Reset(dataInputs[i], returnIndexes![i], default, true);
                     }
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(isSender: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
                 {
@@ -184,7 +184,7 @@ namespace Garretor.Comms.Communicators
                         if (writeResult.Code != ExecuteCode.Success) return new ExecuteResult<bool>(writeResult.Code, false);
                         returnIndexes.Add(writeResult.Result);
                     }
-                    OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.WriteInput, eventBit.Value, eventAck.Value,
+                    OnHandshakeStatusChanged(isSender: true, HandshakeStep.WriteInput, eventBit.Value, eventAck.Value,
                         false, false, dataInputs!.Select(a => a.Value), null, inputs, null);
                     await Accessor.SignalAccessor.WriteBoolForceAsync(eventBit, false);
                     await PreciseDelay.DelayAsync(timingSetting.TimeSpanSync);
@@ -201,7 +201,7 @@ namespace Garretor.Comms.Communicators
 
                 // 等待通知
                 var resultTask = WaitForEventAckOnAsync(eventAck, timingSetting.TimoutEventAckOn);
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
+                OnHandshakeStatusChanged(isSender: true, HandshakeStep.SetEventBitOn, eventBit.Value, eventAck.Value,
                         true, false, dataInputs?.Select(a => a.Value), null, inputs, null);
                 // As in the non-force method, a failed raise returns only after the ack wait has
                 // already been started.
@@ -225,7 +225,7 @@ namespace Garretor.Comms.Communicators
                 {
                     SaveEventLog(eventAck, $"{DateTime.Now:HH:mm:ss.fff} T1超时。{sync.Item2}");
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(isSender: true, sync.Item1 ? HandshakeStep.ReplyResultOk : HandshakeStep.ReplyResultFailed, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
                 if (Config.AutoClearDataInput && !dataInputs.IsNullOrEmpty())
                 {
                     for (int i = 0; i < dataInputs!.Length; i++)
@@ -233,7 +233,7 @@ namespace Garretor.Comms.Communicators
                         Accessor.DataAccessor.Reset(dataInputs[i], returnIndexes![i], default, true);
                     }
                 }
-                OnHandshakeStatusChanged(OriginalResult: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
+                OnHandshakeStatusChanged(isSender: true, HandshakeStep.ClearInput, eventBit.Value, eventAck.Value, true, sync.Item1, dataInputs?.Select(a => a.Value), null, inputs, null);
 
                 if (Config.ScanEventAcksLog.Enable && (Config.ScanEventAcksLog.Addresses.Length == 0 || Config.ScanEventAcksLog.Addresses.Contains(eventAck.Value)))
                 {

@@ -63,14 +63,14 @@ namespace Garretor.Comms.Communicators
         public override async Task StopAsync(CancellationToken cancellationToken)
         {
             // Removed before it is added, so repeated stops keep one subscription.
-            _existScan -= ScanException;
-            _existScan += ScanException;
+            _scanExited -= ScanException;
+            _scanExited += ScanException;
             //互斥状态处理
             lock (_syncStatusChanged)
             {
-                if (_stopting || !IsEnable)
+                if (_stopping || !IsEnable)
                     return;
-                _stopting = true;
+                _stopping = true;
             }
 
             try
@@ -79,14 +79,14 @@ namespace Garretor.Comms.Communicators
                 if (Config.HeartbeatConfig.Enable)
                     await Heart.StopAsync(cancellationToken);
 
-                // IsRun is cleared only after the heartbeat has stopped; _stopting is cleared
+                // IsRun is cleared only after the heartbeat has stopped; _stopping is cleared
                 // either way, so a later stop can run.
                 IsRun = false;
                 IsEnable = false;
             }
             finally
             {
-                _stopting = false;
+                _stopping = false;
             }
 
         }

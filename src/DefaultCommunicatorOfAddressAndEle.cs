@@ -187,8 +187,8 @@ namespace Garretor.Comms.Communicators
         {
             lock (_syncStatusChanged)
             {
-                if (_stopting || !IsEnable) return;
-                _stopting = true;
+                if (_stopping || !IsEnable) return;
+                _stopping = true;
             }
             try
             {
@@ -201,7 +201,7 @@ namespace Garretor.Comms.Communicators
             }
             finally
             {
-                _stopting = false;
+                _stopping = false;
             }
         }
         #endregion
@@ -384,7 +384,7 @@ namespace Garretor.Comms.Communicators
                                 // On a falling edge the pending acknowledgement deadline is
                                 // dropped and the acknowledgement bit is cleared, completing the
                                 // handshake from this side.
-                                _eventAckOnList.TryRemove(remoteReturn, out var d1);
+                                _eventAckOnList.TryRemove(remoteReturn, out _);
                                 _accessor.SignalAccessor.WriteBool(remoteReturn, false, true);
                                 {
                                     //交握命令
@@ -407,11 +407,11 @@ namespace Garretor.Comms.Communicators
                             // While the event bit stays unchanged, an acknowledgement held past
                             // its deadline from EventAckOn is forced off the same way a falling
                             // edge would clear it.
-                            if (_eventAckOnList.TryGetValue(remoteReturn, out var ak))
+                            if (_eventAckOnList.TryGetValue(remoteReturn, out var ackDeadline))
                             {
-                                if (DateTime.Now > ak)
+                                if (DateTime.Now > ackDeadline)
                                 {
-                                    _eventAckOnList.TryRemove(remoteReturn, out var d1);
+                                    _eventAckOnList.TryRemove(remoteReturn, out _);
                                     _accessor.SignalAccessor.WriteBool(remoteReturn, false, true);
                                     {
                                         //交握命令
@@ -834,7 +834,7 @@ namespace Garretor.Comms.Communicators
                 {
                     return new ExecuteResult<bool>(result);
                 }
-                var b = await WaitForReplyAsync(eventAck, timingSetting.TimeSpanCD);
+                var acknowledged = await WaitForReplyAsync(eventAck, timingSetting.TimeSpanCD);
                 //关闭写入索引位
                 if (dataInput?.HasValue == true)
                 {
@@ -846,7 +846,7 @@ namespace Garretor.Comms.Communicators
                 // Timeout here means no acknowledgement within TimeSpanCD; the same TimeSpanCD
                 // also bounds the queued task, so the queue timeout can fire around the same
                 // moment.
-                return new ExecuteResult<bool>(b ? ExecuteCode.Successed : ExecuteCode.Timeout, b);
+                return new ExecuteResult<bool>(acknowledged ? ExecuteCode.Successed : ExecuteCode.Timeout, acknowledged);
             }
             catch (Exception e)
             {
