@@ -101,12 +101,11 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         private LimitedConcurrencyTaskCollection GetLimitedConcurrencyTaskCollectionByAddress(Address<TAddress> address)
         {
-            var taskCollection = _limitedConcurrencyTaskCollections.GetOrAdd(address, (x) =>
+            return _limitedConcurrencyTaskCollections.GetOrAdd(address, (x) =>
             {
                 // Concurrency of 1 per address; each call gives its own queue time-out.
                 return new LimitedConcurrencyTaskCollection(1);
             });
-            return taskCollection;
         }
 
         private static Address<TAddress> ToAddress(TAddress? address) => address.HasValue ? new Address<TAddress>(address.Value) : new Address<TAddress>();

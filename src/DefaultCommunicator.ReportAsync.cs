@@ -63,9 +63,9 @@ namespace Garretor.Comms.Communicators
                 {
 
                     // With no inputs the bit is still reset to false before being set, so a bit
-                    // left high by an earlier cycle still yields a fresh edge; this result is
-                    // overwritten by the next write and never checked.
-                    signalResult = Accessor.SignalAccessor.WriteBool(eventBit, false);
+                    // left high by an earlier cycle still yields a fresh edge; only the next
+                    // write's result is checked.
+                    Accessor.SignalAccessor.WriteBool(eventBit, false);
                 }
                 signalResult = Accessor.SignalAccessor.WriteBool(eventBit, true);
 
@@ -192,7 +192,7 @@ namespace Garretor.Comms.Communicators
                 else
                 {
 
-                    signalResult = Accessor.SignalAccessor.WriteBoolForce(eventBit, false);
+                    Accessor.SignalAccessor.WriteBoolForce(eventBit, false);
                 }
                 signalResult = Accessor.SignalAccessor.WriteBoolForce(eventBit, true);
 
@@ -276,7 +276,7 @@ namespace Garretor.Comms.Communicators
         {
             // inputs and returnTypes are materialised to arrays once here; a null sequence throws
             // before any device write.
-            var a=  await ReportHandshakeWithResultMultipleForceAsync(
+            return await ReportHandshakeWithResultMultipleForceAsync(
                 addressPacket.EventBit,
                 addressPacket.EventAck,
                 addressPacket.DataInputs,
@@ -284,8 +284,6 @@ namespace Garretor.Comms.Communicators
                 inputs.ToArray(),
                 returnTypes.ToArray(),
                 timingSetting);
-         
-            return a;
         }
         /// <summary>
         /// Unpacks a single-address packet; timingSetting defaults to null, which the overload is

@@ -141,10 +141,8 @@ public partial class DefaultCommunicator<TAddress, TEle, TConfig>
                 {
                     // This overload sends the inputs as given and passes no input addresses, so
                     // the packet decides where the values are written.
-                    var execResult = await SendDataNoEventBitOffAsync(addressPacket, inputs, timingSetting)
+                    return await SendDataNoEventBitOffAsync(addressPacket, inputs, timingSetting)
                         .ConfigureAwait(false);
-
-                    return execResult;
 
                 }, cancellationToken: default, timeOut: timingSetting.TimeSpanCD).ConfigureAwait(false);
 

@@ -214,8 +214,7 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         private object GetSyncObjectByAddress(Address<TAddress> address)
         {
-            var syncObject = _addressSyncObjects.GetOrAdd(address, (x) => new object());
-            return syncObject;
+            return _addressSyncObjects.GetOrAdd(address, (x) => new object());
         }
         #endregion
 
@@ -678,8 +677,7 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         public async Task<ExecuteResult> ReportHandshakeAsync<TInput>(ActionAddressPacket<TAddress> addressPacket, TInput input, TimingSetting timingSetting = null)
         {
-            var code = ExecuteCode.Successed;
-            if (!CheckRemoteOnline(out code))
+            if (!CheckRemoteOnline(out var code))
             {
                 return OnExecuteFinished(new ExecuteResult(code));
             }
@@ -719,13 +717,12 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         public async Task<ExecuteResult<TResult>> ReportHandshakeAsync<TResult>(FunctionWithoutInputAddressPacket<TAddress> addressPacket, TimingSetting timingSetting = null)
         {
-            var result = await ReportHandshakeWithResultAsync<object, TResult>(addressPacket.EventBit,
-                                                                               addressPacket.EventAck,
-                                                                               null,
-                                                                               addressPacket.DataReturn,
-                                                                               null,
-                                                                               timingSetting);
-            return result;
+            return await ReportHandshakeWithResultAsync<object, TResult>(addressPacket.EventBit,
+                                                                         addressPacket.EventAck,
+                                                                         null,
+                                                                         addressPacket.DataReturn,
+                                                                         null,
+                                                                         timingSetting);
         }
 
         /// <summary>
@@ -738,13 +735,12 @@ namespace Garretor.Comms.Communicators
         /// <returns></returns>
         public async Task<ExecuteResult<TResult>> ReportHandshakeAsync<TInput, TResult>(FunctionAddressPacket<TAddress> addressPacket, TInput input, TimingSetting timingSetting = null)
         {
-            var result = await ReportHandshakeWithResultAsync(addressPacket.EventBit,
-                                                              addressPacket.EventAck,
-                                                              addressPacket.DataInput,
-                                                              addressPacket.DataReturn,
-                                                              input,
-                                                              timingSetting);
-            return result;
+            return await ReportHandshakeWithResultAsync(addressPacket.EventBit,
+                                                        addressPacket.EventAck,
+                                                        addressPacket.DataInput,
+                                                        addressPacket.DataReturn,
+                                                        input,
+                                                        timingSetting);
         }
 
         /// <summary>
@@ -762,8 +758,7 @@ namespace Garretor.Comms.Communicators
                                                                                                     TInput input,
                                                                                                     TimingSetting timingSetting = null)
         {
-            var code = ExecuteCode.Successed;
-            if (!CheckRemoteOnline(out code))
+            if (!CheckRemoteOnline(out var code))
             {
                 return OnExecuteFinished(new ExecuteResult<TResult>(code, default));
             }

@@ -24,8 +24,7 @@ namespace Garretor.Comms.Communicators
             {
                 // For 120 ms: Task.Delay covers 70 ms and the final 50 ms are spun on the
                 // stopwatch.
-                int longDelay = millisecondsDelay - 50;
-               await Task.Delay(longDelay).ConfigureAwait(false);
+                await Task.Delay(millisecondsDelay - 50).ConfigureAwait(false);
             }
             // Spins on the current thread until elapsed time reaches the target, keeping the CPU
             // busy.

@@ -24,7 +24,7 @@ namespace Garretor.Comms.Communicators.Commands {
         /// </summary>
         internal override async Task EndOfReceivedAsync(CommandReceivedEventAgs<TAddress, TInput, TResult> e) {
 
-            var executeResult = ((IInternalCommunicator<TAddress>)e.Communicator).Reply<TInput, TResult>((TAddress)this.Address.EventBit, (TAddress)this.Address.EventAck, (TAddress)this.Address.DataInput, (TAddress)this.Address.DataReturn, e.Input, e.Result);
+            var executeResult = ((IInternalCommunicator<TAddress>)e.Communicator).Reply<TInput, TResult>(this.Address.EventBit, this.Address.EventAck, this.Address.DataInput, this.Address.DataReturn, e.Input, e.Result);
             // Holds whatever Result the reply returned; it is overwritten on every handled
             // request.
             this.DataLength = executeResult.Result;
@@ -36,8 +36,8 @@ namespace Garretor.Comms.Communicators.Commands {
             await base.EndOfReceivedAsync(e);
 
             ((IInternalCommunicator<TAddress>)e.Communicator).OnHandshakeStatusChanged(false, HandshakeStep.SetEventAckOn,
-                  (TAddress)Address.EventBit,
-                  (TAddress)Address.EventAck,
+                  Address.EventBit,
+                  Address.EventAck,
                   eventBitValue: true,
                   eventAckValue: true,
                   dataInputsAddress: new[] { (TAddress)Address.DataInput },
