@@ -1,5 +1,5 @@
 // Runs the communicator inside the Generic Host against the in-memory PLC stand-in (stubs/),
-// does three jobs on its own input and prints what came back and the handshake reports.
+// makes three calls on its own input and prints what came back and the handshake reports.
 using Garretor.Comms.Accessors;
 using Garretor.Comms.Communicators;
 using Garretor.Comms.Communicators.Addresses;

@@ -57,7 +57,7 @@ public class CommandTests
     [Fact]
     public async Task CommandWithoutEventAck_EndsWithTheTimeout_WithoutCallingHandlers()
     {
-        await using var rig = await Rig.StartAsync(c => c.TimingSetting.TimoutEventAckOn = 100);
+        await using var rig = await Rig.StartAsync(c => c.TimingSetting.TimoutEventAckOn = Rig.ShortWait.TimoutEventAckOn);
         var command = new ShortAction(ActionPacket, rig.Log.For<ActionCommand<int, short>>());
         var calls = 0;
         command.CommandReceived += (_, _) => calls++;
