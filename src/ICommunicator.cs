@@ -6,9 +6,9 @@ namespace Garretor.Comms.Communicators {
     /// <summary>
     /// Hosted, disposable communicator that also exposes its typed accessor.
     /// </summary>
-    public interface ICommunicator<TAddress, TWAreaEle, TConfig> : ICommunicator<TAddress>, IHostedService, System.IDisposable {
+    public interface ICommunicator<TAddress, TEle, TConfig> : ICommunicator<TAddress>, IHostedService, System.IDisposable {
 
-        IAccessor<TAddress, TWAreaEle, TConfig> Accessor { get; }
+        IAccessor<TAddress, TEle, TConfig> Accessor { get; }
     }
 }
 
